@@ -3,7 +3,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using System.Windows.Forms;
@@ -135,7 +134,7 @@ namespace RenderPlan
                 // OpenFileDialog needs a single-threaded apartment, which the game loop thread may
                 // not be, so the dialog runs on its own STA thread; Join blocks Update until the
                 // dialog closes, so the game freezes while it is open.
-                t.SetApartmentState(ApartmentState.STA);
+                t.TrySetApartmentState(ApartmentState.STA);
                 t.Start();
                 t.Join();
 
