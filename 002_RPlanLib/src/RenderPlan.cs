@@ -239,7 +239,7 @@ namespace RPlanLib
 
         /// <summary>
         /// Maps a world point to back-buffer pixels, with Y pointing down; for example, NDC (0.25,
-        /// 0.25) on an 800x600 buffer gives pixel (600, 150). The depth value is computed but not
+        /// 0.25) on an 800x600 buffer gives pixel (500, 225). The depth value is computed but not
         /// returned.
         /// </summary>
         public Vector2 Project(Vector3 initial)
@@ -247,8 +247,8 @@ namespace RPlanLib
             Vector4 projected = Vector4.Transform(initial, View);
             projected = Vector4.Transform(projected, Projection);
 
-            projected.X = (projected.X / projected.W + 0.5f) * Device.PresentationParameters.BackBufferWidth;
-            projected.Y = (-projected.Y / projected.W + 0.5f) * Device.PresentationParameters.BackBufferHeight;
+            projected.X = (projected.X / projected.W * 0.5f + 0.5f) * Device.PresentationParameters.BackBufferWidth;
+            projected.Y = (-projected.Y / projected.W * 0.5f + 0.5f) * Device.PresentationParameters.BackBufferHeight;
             projected.Z = projected.Z * (1.0f / projected.W);
             return new Vector2(projected.X, projected.Y);
         }

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using RenderPlan;
 using Xunit;
@@ -29,7 +30,7 @@ namespace RenderPlan.Tests
                 try { done.SetResult(job(this)); }
                 catch (Exception e) { done.SetException(e); }
             });
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "the game loop stopped");
+            Assert.True(Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromSeconds(60))).Result == done.Task, "the game loop stopped");
             return done.Task.GetAwaiter().GetResult();
         }
 
@@ -48,6 +49,26 @@ namespace RenderPlan.Tests
                 if (OnGame(condition))
                     return true;
             return false;
+        }
+
+        /// <summary>A plan of the test's own, loaded as the viewer loads one.</summary>
+        public RPlanLib.RenderPlan LoadPlan(string xml, ContentManager content = null)
+        {
+            RPlanLib.RenderPlan plan = new RPlanLib.RenderPlan();
+            plan.Initialize(GraphicsDevice);
+            Assert.True(plan.LoadPlanFromFile(Plans.Write(xml), content ?? Content, GraphicsDevice), plan.ErrorLog.ToString());
+            return plan;
+        }
+
+        public static void Frame(RPlanLib.RenderPlan plan, double seconds) =>
+            plan.Draw(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(seconds)));
+
+        public static Color[] Pixels(RPlanLib.RenderPlan plan, string buffer)
+        {
+            RenderTarget2D target = plan.BufferMgr.RenderTarget[buffer];
+            Color[] pixels = new Color[target.Width * target.Height];
+            target.GetData(pixels);
+            return pixels;
         }
 
         protected override void Draw(GameTime gameTime)

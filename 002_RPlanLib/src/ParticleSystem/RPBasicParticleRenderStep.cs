@@ -48,8 +48,6 @@ namespace RPlanLib.ParticleSystem
 			Effect.AmbientLightColor = Vector3.Zero;
 			Effect.Texture = Tex;
 			Effect.World = Matrix.Identity;
-			// View and projection are captured once at load and not refreshed, so this effect
-			// keeps the camera from load time.
 			Effect.View = plan.View;
 			Effect.Projection = plan.Projection;
 
@@ -78,6 +76,8 @@ namespace RPlanLib.ParticleSystem
 				RPParticleMesh mesh = obj as RPParticleMesh;
 				if (mesh != null && mesh.PrimitiveCount > 0)
 				{
+					Effect.View = plan.View;
+					Effect.Projection = plan.Projection;
 					foreach (EffectPass pass in Effect.CurrentTechnique.Passes)
 					{
 						pass.Apply();
