@@ -117,6 +117,13 @@ namespace RenderPlan.Tests
             Game.Frames(3);
         }
 
+        /// <summary>Holds a key for some frames, so that the game's Update sees it down.</summary>
+        public void Press(string key)
+        {
+            XDo("keydown " + key);
+            XDo("keyup " + key);
+        }
+
         public static string Run(string file, string args)
         {
             using (Process p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true }))
