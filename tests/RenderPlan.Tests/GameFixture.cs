@@ -113,7 +113,11 @@ namespace RenderPlan.Tests
         /// <summary>Runs xdotool against the game's window, which it focuses first.</summary>
         public void XDo(string args)
         {
-            Run("xdotool", "search --name " + Title + " windowfocus --sync " + args);
+            using (Process xdotool = Process.Start("xdotool", "search --name " + Title + " windowfocus --sync " + args))
+            {
+                xdotool.WaitForExit();
+                Assert.Equal(0, xdotool.ExitCode);
+            }
             Game.Frames(3);
         }
 
@@ -122,17 +126,6 @@ namespace RenderPlan.Tests
         {
             XDo("keydown " + key);
             XDo("keyup " + key);
-        }
-
-        public static string Run(string file, string args)
-        {
-            using (Process p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true }))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                Assert.Equal(0, p.ExitCode);
-                return output;
-            }
         }
     }
 
