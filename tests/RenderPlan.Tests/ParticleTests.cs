@@ -26,7 +26,6 @@ namespace RenderPlan.Tests
             RPParticleSystem system = new RPParticleSystem();
             Assert.True(system.LoadContent(plan, Node("<RPParticleSystem name='S'><EmitSteps>" + emit + "</EmitSteps><SimSteps>"
                 + sim + "</SimSteps><CleanSteps>" + clean + "</CleanSteps></RPParticleSystem>")));
-            system.EstimateParticleCount();
             return system;
         }
 
@@ -39,12 +38,14 @@ namespace RenderPlan.Tests
         }
 
         [Fact]
-        public void EmitterCatchesUpWholeTicksAndAdmissionStopsAtTheEstimate()
+        public void EmitterCatchesUpWholeTicksVariesTheDirectionAndAdmissionStopsAtTheEstimate()
         {
-            RPParticleSystem system = System("<RPBasicEmitStep EmitRate='4' EmitLifetime='1' />");
+            RPParticleSystem system = System("<RPBasicEmitStep EmitRate='4' EmitLifetime='1' EmitDirVar='0.5' />");
             Clock(0.6, 0);
             system.Update(plan);
             Assert.Equal(new[] { 0.1, 0.35 }, system.Particles.Select(p => Math.Round(p.AliveTime, 6)).OrderBy(t => t));
+            Assert.All(system.Particles, p => Assert.Equal(1f, p.Velocity.Length(), 5));
+            Assert.DoesNotContain(Vector3.UnitZ, system.Particles.Select(p => p.Velocity));
             Assert.Equal(0.5, ((RPBasicEmitStep)system.Emitters[0]).LastEmit, 6);
 
             // Rate 4 for a lifetime of 1 s estimates 4; the next 1.4 s emits 6 more, and 2 get in.
@@ -62,9 +63,11 @@ namespace RenderPlan.Tests
         {
             RPParticleSystem system = System("", "<RPGravSimStep Strength='2' " + attributes + " />");
             RPParticle p = Add(system, new Vector3(3, 0, 4), 1);
+            RPParticle atOrigin = Add(system, Vector3.Zero, 1);
             Clock(1, 0.5);
             system.Simulators[0].Update(plan, system);
             Assert.Equal(new Vector3(x, y, z), p.Velocity);
+            Assert.False(float.IsNaN(atOrigin.Velocity.Length()));
         }
 
         [Fact]
@@ -172,6 +175,12 @@ namespace RenderPlan.Tests
             });
             Assert.Equal(new[] { new Vector2(1, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1), new Vector2(1, 1) },
                 mesh.VertBuffer.Take(4).Select(v => v.TextureCoordinate));
+
+            // Particles past the buffer's two quads are not counted.
+            Add(system, Vector3.Zero, 0);
+            Add(system, Vector3.Zero, 0);
+            mesh.Update(plan);
+            Assert.Equal(4, mesh.PrimitiveCount);
         }
 
         [Fact]
@@ -193,6 +202,9 @@ namespace RenderPlan.Tests
                 Assert.Equal(new Vector3(0, 1 - i, 0), (a + b) / 2);
                 Assert.Equal(1f, Math.Abs(a.Z - b.Z), 5);
             }
+            Add(system, Vector3.Zero, 3);
+            trail.Update(plan);
+            Assert.Equal(4, trail.PrimitiveCount);
         }
     }
 }

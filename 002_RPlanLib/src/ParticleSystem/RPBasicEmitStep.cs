@@ -91,6 +91,8 @@ namespace RPlanLib.ParticleSystem
 		{
 			Vector3 dir = EmitDir;
 			float dirVar = EmitDirVar;
+			// The direction leans by a random offset of up to dirVar, as the position does below.
+			dir = Vector3.Normalize(dir + dirVar * Util.RandomDir() * (float)Util.Rand.NextDouble());
 
 			// Position offset is a random direction scaled by a random fraction of EmitPosVar, so
 			// it lands within a ball of that radius.

@@ -37,7 +37,7 @@ namespace RPlanLib.ParticleSystem
 			base.Update(plan, system);
 			float delta = (float)plan.Time.ElapsedGameTime.TotalSeconds;
 			// The sweep advances after the base step emits, so this frame's particles use the
-			// angle from before the advance plus their own offset.
+			// angle from before the advance, turned back by the time each has already lived.
 			CurrentSweep += Util.GetVar(CircleSweepSpeed, CircleSweepSpeedVar) * delta;
 			// Keeps the angle within one turn so float precision does not drift over long runs.
 			CurrentSweep %= MathHelper.TwoPi;
@@ -58,7 +58,7 @@ namespace RPlanLib.ParticleSystem
 			// A particle emitted partway through the frame gets the sweep angle for that moment,
 			// capped at one frame delta.
 			double partDelta = Math.Min(newPart.AliveTime, delta);
-			float partSweep = CurrentSweep + (float)partDelta * CircleSweepSpeed;
+			float partSweep = CurrentSweep - (float)partDelta * CircleSweepSpeed;
 
 			base.PrepParticle(newPart, plan);
 

@@ -70,8 +70,11 @@ namespace RPlanLib.ParticleSystem
 						gravDir -= Vector3.Dot(gravDir, Direction) * Direction;
 					}
 					// A particle lying exactly at the origin or on the axis gives a zero vector
-					// here.
-					gravDir.Normalize();
+					// here, which has no direction and adds no pull.
+					if (gravDir.LengthSquared() > 0.0f)
+					{
+						gravDir.Normalize();
+					}
 					part.Velocity += gravDir * Strength * (float)timeIn;
 				}
 			}

@@ -92,8 +92,8 @@ namespace RPlanLib.ParticleSystem
             Matrix camera = Matrix.Invert(plan.View);
             Vector3 up = Vector3.TransformNormal(Vector3.UnitX, camera);
             Vector3 right = Vector3.TransformNormal(Vector3.UnitY, camera);
-            // Counts every live particle, even those beyond the buffer that the loop below skips.
-            PrimitiveCount = system.Particles.Count * 2;
+            // Counts only the particles that fit in the buffer, as the loop below skips the rest.
+            PrimitiveCount = System.Math.Min(system.Particles.Count, VertBuffer.Length / 4) * 2;
             int i = 0;
             foreach (RPParticle p in system.Particles)
             {

@@ -27,8 +27,8 @@ namespace RPlanLib.ParticleSystem
         public List<RPParticle> OldParticles;
 
         /// <summary>
-        /// Capacity limit taken from the emitters; it stays 0 until EstimateParticleCount is
-        /// called, and with 0 every new particle is rejected.
+        /// Capacity limit taken from the emitters; EstimateParticleCount sets it when the system
+        /// loads, and with 0 every new particle is rejected.
         /// </summary>
         public int LastEstimatedParticleCount = 0;
         public bool HasRaisedTooManyAssert = false;
@@ -138,6 +138,7 @@ namespace RPlanLib.ParticleSystem
                 }
             }
 
+            EstimateParticleCount();
             return true;
         }
 
@@ -215,7 +216,8 @@ namespace RPlanLib.ParticleSystem
         }
 
         /// <summary>
-        /// Also caches the sum as the admission limit; the particle mesh calls this while it loads.
+        /// Also caches the sum as the admission limit; the system and the particle mesh call this
+        /// while they load.
         /// </summary>
         public int EstimateParticleCount()
         {

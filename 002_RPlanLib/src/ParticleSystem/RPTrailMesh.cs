@@ -88,7 +88,7 @@ namespace RPlanLib.ParticleSystem
 			Vector3 SheetDirection = Vector3.TransformNormal( Vector3.UnitZ, InvRot);
 
 			// N particles give 2(N-1) strip triangles. Fewer than two particles draw nothing.
-			PrimitiveCount = ( refSim.Particles.Count - 1 ) * 2;
+			PrimitiveCount = ( Math.Min( refSim.Particles.Count, VertBuffer.Length / 2 ) - 1 ) * 2;
 			int v = 0;
 			if ( PrimitiveCount <= 0 )
 				return;
