@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Microsoft.Xna.Framework;
 using System.Xml;
 
@@ -31,7 +32,7 @@ namespace RPlanLib
 			XmlAttribute val = node.Attributes[ attrName ];
 			if ( val == null )
 				return defaultValue;
-			return Convert.ToSingle( val.Value );
+			return Convert.ToSingle( val.Value, CultureInfo.InvariantCulture );
 		}
 		public static Vector2 GetAttr( XmlNode node, string attrName, Vector2 defaultValue )
 		{
@@ -43,8 +44,8 @@ namespace RPlanLib
 			if ( elems.Length != 2 )
 				return defaultValue;
 			Vector2 v;
-			v.X = Convert.ToSingle( elems[ 0 ] );
-			v.Y = Convert.ToSingle( elems[ 1 ] );
+			v.X = Convert.ToSingle( elems[ 0 ], CultureInfo.InvariantCulture );
+			v.Y = Convert.ToSingle( elems[ 1 ], CultureInfo.InvariantCulture );
 			return v;
 		}
 		public static Vector3 GetAttr( XmlNode node, string attrName, Vector3 defaultValue )
@@ -56,9 +57,9 @@ namespace RPlanLib
 			if ( elems.Length != 3 )
 				return defaultValue;
 			Vector3 v;
-			v.X = Convert.ToSingle( elems[ 0 ] );
-			v.Y = Convert.ToSingle( elems[ 1 ] );
-			v.Z = Convert.ToSingle( elems[ 2 ] );
+			v.X = Convert.ToSingle( elems[ 0 ], CultureInfo.InvariantCulture );
+			v.Y = Convert.ToSingle( elems[ 1 ], CultureInfo.InvariantCulture );
+			v.Z = Convert.ToSingle( elems[ 2 ], CultureInfo.InvariantCulture );
 			return v;
 		}
 		public static Vector4 GetAttr( XmlNode node, string attrName, Vector4 defaultValue )
@@ -70,10 +71,10 @@ namespace RPlanLib
 			if ( elems.Length != 4 )
 				return defaultValue;
 			Vector4 v;
-			v.X = Convert.ToSingle( elems[ 0 ] );
-			v.Y = Convert.ToSingle( elems[ 1 ] );
-			v.Z = Convert.ToSingle( elems[ 2 ] );
-			v.W = Convert.ToSingle( elems[ 3 ] );
+			v.X = Convert.ToSingle( elems[ 0 ], CultureInfo.InvariantCulture );
+			v.Y = Convert.ToSingle( elems[ 1 ], CultureInfo.InvariantCulture );
+			v.Z = Convert.ToSingle( elems[ 2 ], CultureInfo.InvariantCulture );
+			v.W = Convert.ToSingle( elems[ 3 ], CultureInfo.InvariantCulture );
 			return v;
 		}
 		public static String GetAttr( XmlNode node, string attrName, string defaultValue )

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using Microsoft.Xna.Framework;
 using RPlanLib;
@@ -53,6 +54,27 @@ namespace RenderPlan.Tests
             system.Update(plan);
             Assert.Equal(8, system.NextID);
             Assert.Equal(4, system.Particles.Count);
+        }
+
+        [Fact]
+        public void NumbersReadWithADecimalPointUnderACommaCulture()
+        {
+            CultureInfo saved = CultureInfo.CurrentCulture, comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                RPParticleSystem system = System("<RPBasicEmitStep EmitRate='2.5' EmitPos='0.5,0,0' />");
+                Assert.Equal(3, system.LastEstimatedParticleCount);
+                Clock(1, 0);
+                system.Update(plan);
+                Assert.All(system.Particles, p => Assert.Equal(new Vector3(0.5f, 0, 0), p.Position));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
         }
 
         [Theory]
