@@ -25,7 +25,7 @@ namespace RPlanLib
 
         public Dictionary<string, RPBaseObject> Objects;
         public Dictionary<string, RPBaseMaterial> Materials; 
-        public List<RPBaseStep> Steps; 
+        public List<RPBaseStep> Steps = new List<RPBaseStep>();
 
         public RPBufferManager BufferMgr = new RPBufferManager();
         
@@ -80,9 +80,10 @@ namespace RPlanLib
 		{
             XmlDocument doc = new XmlDocument();
             bool tryRead = true;
+            int tries = 0;
             // The file can still be locked by the editor that just saved it, so IO errors are
-            // retried until the load succeeds; this loop does not end if the file stays
-            // unreadable.
+            // retried for about a second; a file that stays unreadable, or is not a whole plan,
+            // fails the load and leaves the current plan as it is.
             while (tryRead)
             {
                 try
@@ -92,10 +93,26 @@ namespace RPlanLib
                 }
                 catch (IOException)
                 {
+                    if (++tries >= 50)
+                    {
+                        ErrorLog.Append("Couldn't read plan file \"" + filename + "\"");
+                        return false;
+                    }
+                    System.Threading.Thread.Sleep(20);
+                }
+                catch (XmlException e)
+                {
+                    ErrorLog.Append(e.Message);
+                    return false;
                 }
             }
 
             XmlNode RenderPlan = doc["RenderPlan"];
+            if (RenderPlan == null)
+            {
+                ErrorLog.Append("Couldn't find root node \"RenderPlan\"");
+                return false;
+            }
             // Fresh collections replace the old ones before validation, so a plan that fails the
             // checks below leaves the renderer with empty lists.
             Objects = new Dictionary<string, RPBaseObject>();
@@ -230,9 +247,10 @@ namespace RPlanLib
             if (ReloadRequested)
             {
                 // Reloading after the steps have run keeps the collections from being replaced
-                // while they are being enumerated.
-                ReloadPlanFromFile(ReloadRequest);
+                // while they are being enumerated. The request is cleared first, so a change made
+                // during the reload asks for another one.
                 ReloadRequested = false;
+                ReloadPlanFromFile(ReloadRequest);
             }
 
 		}	

@@ -47,6 +47,23 @@ namespace RenderPlan.Tests
             });
         }
 
+        [Fact]
+        public void AReloadOfAMalformedForeignOrMissingFileKeepsThePlan()
+        {
+            game.OnGame(g =>
+            {
+                RPlanLib.RenderPlan plan = g.LoadPlan(Plans.Sparks);
+                foreach (string file in new[] { Plans.Write("<RenderPlan><Objects>"), Plans.Write("<Other />"), "/nowhere/plan.xml" })
+                {
+                    plan.ReloadRequest = file;
+                    plan.ReloadRequested = true;
+                    TestGame.Frame(plan, 0.1);
+                    Assert.False(plan.ReloadRequested);
+                    Assert.True(plan.Objects.ContainsKey("Sparks"));
+                }
+            });
+        }
+
         [Theory]
         [InlineData("Objects")]
         [InlineData("Materials")]
