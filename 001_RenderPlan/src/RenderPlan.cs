@@ -93,7 +93,11 @@ namespace RenderPlan
                 // by pi, half a circle.
                 Matrix rotmat1 = Matrix.CreateFromAxisAngle(axis1, ((float)ydist / OrbitMouseDistance) * (float)Math.PI * 2);
                 Matrix rotmat2 = Matrix.CreateFromAxisAngle(Vector3.UnitZ, ((float)xdist / OrbitMouseDistance) * (float)Math.PI * 2);
-                CameraPos = Vector3.Transform(CameraPos, rotmat1);
+                Vector3 tilted = Vector3.Transform(CameraPos, rotmat1);
+                // A tilt that would reach or pass over the Z axis is not taken, so the camera
+                // stops short of the pole instead of flipping or losing its axis.
+                if (Vector3.Dot(Vector3.Cross(Vector3.UnitZ, tilted), axis1) > 0.01f * CameraPos.Length())
+                    CameraPos = tilted;
                 // Spin about Z is applied after the tilt, so the horizontal drag always turns
                 // around the world's vertical axis.
                 CameraPos = Vector3.Transform(CameraPos, rotmat2);
