@@ -33,7 +33,7 @@ namespace RenderPlan
 
         GraphicsDeviceManager graphics;
         SpriteBatch spriteBatch;
-        RPlanLib.RenderPlan RPyo;
+        RPlanLib.RenderPlan renderPlan;
         MouseState prevState;
         KeyboardState prevKeys;
         double slowFactor = 0.5;
@@ -46,19 +46,19 @@ namespace RenderPlan
         {
             graphics = new GraphicsDeviceManager(this);
             Content.RootDirectory = "Content";
-            RPyo = new RPlanLib.RenderPlan();
+            renderPlan = new RPlanLib.RenderPlan();
         }
 
         protected override void Initialize()
         {
             this.IsMouseVisible = true;
-            RPyo.Initialize(graphics.GraphicsDevice);
+            renderPlan.Initialize(graphics.GraphicsDevice);
             base.Initialize();
         }
 
         protected override void LoadContent()
         {
-            RPyo.LoadPlanFromFile(PlanFilename, Content, graphics.GraphicsDevice);
+            renderPlan.LoadPlanFromFile(PlanFilename, Content, graphics.GraphicsDevice);
 
             // Seeds the previous input states so the first Update does not see a jump in mouse
             // position or a fresh key press.
@@ -101,7 +101,7 @@ namespace RenderPlan
                 // Spin about Z is applied after the tilt, so the horizontal drag always turns
                 // around the world's vertical axis.
                 CameraPos = Vector3.Transform(CameraPos, rotmat2);
-                RPyo.View = Matrix.CreateLookAt(CameraPos, Vector3.Zero, Vector3.UnitZ);
+                renderPlan.View = Matrix.CreateLookAt(CameraPos, Vector3.Zero, Vector3.UnitZ);
             }
             // Compares with the previous frame so holding a key changes the speed only once per
             // press.
@@ -109,15 +109,15 @@ namespace RenderPlan
             {
                 // With slowFactor 0.5 each PageDown halves the playback speed and each PageUp
                 // doubles it; Home restores 1.0.
-                RPyo.TimeScale *= slowFactor;
+                renderPlan.TimeScale *= slowFactor;
             }
             else if (currentKeys.IsKeyDown(Keys.PageUp) && prevKeys.IsKeyUp(Keys.PageUp))
             {
-                RPyo.TimeScale *= 1/slowFactor;
+                renderPlan.TimeScale *= 1/slowFactor;
             }
             else if(currentKeys.IsKeyDown(Keys.Home) && prevKeys.IsKeyUp(Keys.Home))
             {
-                RPyo.TimeScale = 1.0;
+                renderPlan.TimeScale = 1.0;
             }
 
             if (currentKeys.IsKeyDown(Keys.O) && prevKeys.IsKeyUp(Keys.O))
@@ -145,7 +145,7 @@ namespace RenderPlan
                 if (File.Exists(newFile))
                 {
                     PlanFilename = newFile;
-                    RPyo.LoadPlanFromFile(PlanFilename, Content, GraphicsDevice);
+                    renderPlan.LoadPlanFromFile(PlanFilename, Content, GraphicsDevice);
                 }
             }
             prevState = currentState;
@@ -173,7 +173,7 @@ namespace RenderPlan
                 {
                     FillMode = FillMode.Solid
                 };
-            RPyo.Draw(gameTime);
+            renderPlan.Draw(gameTime);
             base.Draw(gameTime);
         }
     }

@@ -20,7 +20,7 @@ namespace RenderPlan.Tests
         readonly ConcurrentQueue<Action> work = new ConcurrentQueue<Action>();
 
         public RPlanLib.RenderPlan Plan =>
-            (RPlanLib.RenderPlan)typeof(MainGame).GetField("RPyo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this);
+            (RPlanLib.RenderPlan)typeof(MainGame).GetField("renderPlan", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this);
 
         public T OnGame<T>(Func<TestGame, T> job)
         {
