@@ -85,7 +85,7 @@ namespace RPlanLib
             // steps.
             plan.Device.SetRenderTarget(null);
 
-            plan.BufferMgr.Texture[TargetBuffer] = target as Texture2D;
+            plan.BufferMgr.Texture[TargetBuffer] = target;
 
             plan.View = tmpView;
             plan.Projection = tmpProj;

@@ -31,10 +31,8 @@ namespace RPlanLib.ParticleSystem
 		}
 		public override void Update( RenderPlan plan, RPParticleSystem system )
 		{
-			double total_time = plan.Time.ElapsedGameTime.TotalSeconds;
 			foreach ( RPParticle particle in system.Particles )
 			{
-				double this_time = Math.Min( particle.AliveTime, total_time );
 				// Frame advances once per Rate seconds, rounded. With Rate 0.1 and age 0.26, index
 				// is ID plus 3. Rate 0 holds the frame at the ID.
 				particle.AtlasIndex = particle.ID + ( Rate > 0.0f ? (int)( particle.AliveTime / Rate + 0.5f ) : 0 );

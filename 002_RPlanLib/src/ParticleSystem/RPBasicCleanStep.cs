@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using ManagedVector4 = Microsoft.Xna.Framework.Vector4;
 
 namespace RPlanLib.ParticleSystem
 {

@@ -31,11 +31,8 @@ namespace RPlanLib.ParticleSystem
 		}
 		public override void Update( RenderPlan plan, RPParticleSystem system )
 		{
-			double total_time = plan.Time.ElapsedGameTime.TotalSeconds;
 			foreach ( RPParticle particle in system.Particles )
 			{
-				double this_time = Math.Min( particle.AliveTime, total_time );
-
 				// Lerp is unclamped, so the blends exceed 1 mid-life; the Min below caps the
 				// result at 1.
 				float grow_blend = ( GrowTime > 0.0f ) ? Util.Lerp( 0.0f, 1.0f, (float)particle.AliveTime / GrowTime ) : 1.0f;
@@ -44,7 +41,7 @@ namespace RPlanLib.ParticleSystem
 				float blend = Math.Min( Math.Min( grow_blend, fade_blend ), 1.0f );
 
 				// Rate 0.5 at age 2 doubles the scale.
-				float speedScale = 1.0f + (float)Rate * (float)particle.AliveTime;
+				float speedScale = 1.0f + Rate * (float)particle.AliveTime;
 
 				particle.Scale = speedScale * blend;
 			}

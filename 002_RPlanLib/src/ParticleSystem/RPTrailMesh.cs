@@ -83,8 +83,6 @@ namespace RPlanLib.ParticleSystem
 			// Transforming view-space Z by the inverse view gives the world-space axis toward the
 			// camera; ribbon widths are kept perpendicular to it.
 			Matrix InvRot = Matrix.Invert(plan.View);
-			Vector3.TransformNormal(Vector3.UnitX, InvRot);
-			Vector3.TransformNormal(Vector3.UnitY, InvRot);
 			Vector3 SheetDirection = Vector3.TransformNormal( Vector3.UnitZ, InvRot);
 
 			// N particles give 2(N-1) strip triangles. Fewer than two particles draw nothing.
